@@ -191,7 +191,7 @@ namespace ObvaTro.Setup.Bootstrapper
 
                     int removeResult = execute("/x " + candidate.ToString("B") + " UPGRADINGPRODUCTCODE=" + ProductCode + " /qn /norestart");
                     RequiresReboot = removeResult == 3010 || removeResult == 1641;
-                    if (removeResult != 0 || queryState(product) != -1)
+                    if ((removeResult != 0 && !RequiresReboot) || queryState(product) != -1)
                     {
                         WriteStage("manual_recovery_required");
                         return false;
@@ -202,7 +202,7 @@ namespace ObvaTro.Setup.Bootstrapper
             string repair = queryState(ProductCode) == 5 ? " REINSTALL=ALL REINSTALLMODE=omus" : string.Empty;
             int result = execute("/i \"" + PackagePath + "\"" + repair + " /qn /norestart");
             RequiresReboot = result == 3010 || result == 1641;
-            bool restored = result == 0 && queryState(ProductCode) == 5 && payloadReady(Version);
+            bool restored = (result == 0 || RequiresReboot) && queryState(ProductCode) == 5 && payloadReady(Version);
             WriteStage(restored ? "previous_restored" : "manual_recovery_required");
             return restored;
         }

@@ -111,13 +111,15 @@ namespace ObvaTro.Setup.Bootstrapper
             snapshot.Dispose();
         }
 
-        [Fact]
-        public void RestoreRemovesTheFailedCandidateThenReinstallsThePrevious()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(3010)]
+        public void RestoreRemovesTheFailedCandidateThenReinstallsThePrevious(int result)
         {
             states[Previous] = -1;
             states[Candidate] = 5;
             MsiUpgradePreparation snapshot = Snapshot();
-            Assert.True(snapshot.Restore(Execute(0), message => { }, Candidate));
+            Assert.True(snapshot.Restore(Execute(result), message => { }, Candidate));
             Assert.Equal(new[]
             {
                 "/x " + Candidate + " UPGRADINGPRODUCTCODE=" + Previous + " /qn /norestart",
