@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
@@ -21,10 +22,10 @@ namespace ObvaTro.Setup.Bootstrapper
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "CreateFile")]
         private static extern SafeFileHandle CreateFile(
             string path,
-            uint access,
-            uint share,
+            FileSystemRights access,
+            FileShare share,
             IntPtr security,
-            uint creation,
+            FileMode creation,
             uint flags,
             IntPtr template);
 
@@ -406,7 +407,7 @@ namespace ObvaTro.Setup.Bootstrapper
                 {
                     throw new InvalidDataException("Recovery path contains a reparse point.");
                 }
-                SafeFileHandle handle = CreateFile(path, 0x00000080, 0x00000003, IntPtr.Zero, 3, 0x02200000, IntPtr.Zero);
+                SafeFileHandle handle = CreateFile(path, FileSystemRights.ReadAttributes, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, 0x02200000, IntPtr.Zero);
                 if (handle.IsInvalid) { handle.Dispose(); throw new IOException("Cannot protect recovery directory identity."); }
                 directoryLocks.Add(handle);
                 if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
